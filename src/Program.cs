@@ -46,18 +46,18 @@ namespace ZeroLauncher
           return;
       }
 
+      var loading = new Loading();
       WorkerThread = new Thread(ExtractOrEmbed);
       WorkerThread.Start(runInfo);
 
       if (runInfo.IsEmbeddedProject)
       {
         //extract
-        Application.Run(new Loading());
+        Application.Run(loading);
       }
       else
       {
         //embed
-        var loading = new Loading();
         loading.DisplayText = "Saving";
         loading.Focus();
         Application.Run(loading);
