@@ -11,8 +11,7 @@ namespace ZeroLauncher
 
     public Loading()
     {
-      Text = "Loading";
-      TextLabel.Text = Text;
+      DisplayText = "Loading";
       TextLabel.Dock = DockStyle.Fill;
       TextLabel.TextAlign = System.Drawing.ContentAlignment.MiddleCenter;
       Controls.Add(TextLabel);
