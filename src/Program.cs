@@ -113,8 +113,17 @@ namespace ZeroLauncher
 
         var tempLocation = Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetFileNameWithoutExtension(Application.ExecutablePath) + TempAppend);
 
-        if (System.IO.Directory.Exists(tempLocation))
-          System.IO.Directory.Delete(tempLocation, true);
+        try
+        {
+          if (System.IO.Directory.Exists(tempLocation))
+            System.IO.Directory.Delete(tempLocation, true);
+        }
+        catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+        {
+          //files of an engine that still runs can't be deleted
+          MessageBox.Show("Could not replace the project folder '" + tempLocation + "': " + e.Message);
+          return;
+        }
 
         //now unwrap it
         ExtractZipFile(zipBytes.ToArray(), tempLocation);
@@ -162,7 +171,7 @@ namespace ZeroLauncher
 
       zipStream.SetLevel(CompressionRatio);
 
-      int folderOffset = folderName.Length + (folderName.EndsWith("\\") ? 0 : 1);
+      int folderOffset = folderName.Length + (folderName.EndsWith("\\") || folderName.EndsWith("/") ? 0 : 1);
 
       CompressFolder(folderName, zipStream, folderOffset);
 

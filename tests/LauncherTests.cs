@@ -67,11 +67,14 @@ namespace ZeroLauncher
       return played;
     }
 
-    [Fact]
-    public void ExportThenPlay()
+    // the game folder given as it is and with a trailing slash
+    [Theory]
+    [InlineData("")]
+    [InlineData("/")]
+    public void ExportThenPlay(string slash)
     {
       var name = Path.GetFileName(NewFolder());
-      var played = Export(NewGame(true), name);
+      var played = Export(NewGame(true) + slash, name);
       var bytes = File.ReadAllBytes(played);
       Assert.Equal("ZEROLAUNCH", System.Text.Encoding.ASCII.GetString(bytes, bytes.Length - 10, 10));
 
