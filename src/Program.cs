@@ -19,7 +19,7 @@ namespace ZeroLauncher
 
     private const string TempAppend = "ZeroProject";
 
-    private const int CompressionRatio = 3;
+    private const int CompressionLevel = 3;
 
     private static Thread WorkerThread;
     public static string ExeToSave;
@@ -169,7 +169,7 @@ namespace ZeroLauncher
       MemoryStream outputMemStream = new MemoryStream(1024 * 4);
       ZipOutputStream zipStream = new ZipOutputStream(outputMemStream);
 
-      zipStream.SetLevel(CompressionRatio);
+      zipStream.SetLevel(CompressionLevel);
 
       int folderOffset = folderName.Length + (folderName.EndsWith("\\") || folderName.EndsWith("/") ? 0 : 1);
 
