@@ -103,13 +103,13 @@ namespace ZeroLauncher
         //the footer is preceded by the zip length, which is preceded by the zip itself
         int endOfFile = runInfo.Bytes.Count - Footer.Length - 4;
 
-        int zipByteSizeLength = BitConverter.ToInt32(runInfo.ByteArray, endOfFile);
-        int zipByteSizeStart = endOfFile - zipByteSizeLength;
+        int zipLength = BitConverter.ToInt32(runInfo.ByteArray, endOfFile);
+        int zipStart = endOfFile - zipLength;
 
         List<byte> zipBytes = new List<byte>();
 
-        for (int i = 0; i < zipByteSizeLength; ++i)
-          zipBytes.Add(runInfo.Bytes[zipByteSizeStart + i]);
+        for (int i = 0; i < zipLength; ++i)
+          zipBytes.Add(runInfo.Bytes[zipStart + i]);
 
         var tempLocation = Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetFileNameWithoutExtension(Application.ExecutablePath) + TempAppend);
 
