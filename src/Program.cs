@@ -111,12 +111,12 @@ namespace ZeroLauncher
         for (int i = 0; i < zipLength; ++i)
           zipBytes.Add(runInfo.Bytes[zipStart + i]);
 
-        var tempLocation = Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetFileNameWithoutExtension(Application.ExecutablePath) + TempAppend);
+        var tempLocation = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(Application.ExecutablePath) + TempAppend);
 
         try
         {
-          if (System.IO.Directory.Exists(tempLocation))
-            System.IO.Directory.Delete(tempLocation, true);
+          if (Directory.Exists(tempLocation))
+            Directory.Delete(tempLocation, true);
         }
         catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
         {
@@ -141,7 +141,7 @@ namespace ZeroLauncher
       }
       else
       {
-        var arguments = System.Environment.GetCommandLineArgs();
+        var arguments = Environment.GetCommandLineArgs();
 
         if (arguments.Length >= 3)
         {
@@ -228,7 +228,7 @@ namespace ZeroLauncher
       try
       {
         MemoryStream ms = new MemoryStream(bytes);
-        zf = new ICSharpCode.SharpZipLib.Zip.ZipFile(ms);
+        zf = new ZipFile(ms);
 
         string baseFolder = Path.GetFullPath(outFolder);
         if (!baseFolder.EndsWith(Path.DirectorySeparatorChar.ToString()))
