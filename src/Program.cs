@@ -146,7 +146,6 @@ namespace ZeroLauncher
         if (arguments.Length >= 3)
         {
           var folderName = arguments[1];
-          var executableName = arguments[2];
 
           var zipBytes = ZipFolder(folderName);
           runInfo.Bytes.AddRange(zipBytes);
